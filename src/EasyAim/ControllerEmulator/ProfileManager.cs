@@ -192,7 +192,7 @@ public class ProfileManager
             TriggerDeadZone = profile.TriggerDeadZone
         });
 
-        if (profile.ButtonRemaps.Count > 0 || profile.SwapSticks || profile.InvertLeftY || profile.InvertRightY)
+        if (profile.ButtonRemaps.Count > 0 || profile.SwapSticks || profile.InvertLeftY || profile.InvertRightY || profile.InvertLeftX || profile.InvertRightX)
         {
             _pipeline.Add(new ButtonRemapTransform
             {
