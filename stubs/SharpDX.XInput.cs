@@ -61,7 +61,10 @@ namespace SharpDX.XInput
                 var value = kv.Length == 2 ? kv[1].Trim() : throw new FormatException($"{PadVariable}: '{pair}' is not key=value.");
                 switch (kv[0].Trim().ToLowerInvariant())
                 {
-                    case "buttons": pad.Buttons = value.Length == 0 ? 0 : (GamepadButtonFlags)Enum.Parse(typeof(GamepadButtonFlags), value, true); break;
+                    case "buttons":
+                        foreach (var flag in value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                            pad.Buttons |= (GamepadButtonFlags)Enum.Parse(typeof(GamepadButtonFlags), flag.Trim(), true);
+                        break;
                     case "lt": pad.LeftTrigger = byte.Parse(value); break;
                     case "rt": pad.RightTrigger = byte.Parse(value); break;
                     case "lx": pad.LeftThumbX = short.Parse(value); break;
