@@ -308,7 +308,7 @@ namespace CustomMacroSample.EasyAim
 
         // ==================== FREE MODE (no activation) ====================
 
-        private async Task HandleFreeModeAsync()
+        protected async Task HandleFreeModeAsync()
         {
             // ── Client-update check (runs for every profile in Free mode) ────────
             if (await IsClientOutdatedViaManifestAsync())

@@ -10,7 +10,7 @@ using System.Globalization;
 
 namespace CustomMacroSample.EasyAim
 {
-    public sealed partial class Game_Experimental : MacroBase
+    public sealed partial class Game_Experimental : GameEasyAimBase
     {
         /// <summary>
         /// Gets a validated runtime token, activating the device once if the server reports it as
