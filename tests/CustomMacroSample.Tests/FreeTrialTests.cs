@@ -1,0 +1,99 @@
+using System;
+using Xunit;
+using static CustomMacroSample.Tests.PluginHarness;
+
+namespace CustomMacroSample.Tests
+{
+    public class FreeTrialTests : IDisposable
+    {
+        private readonly LicenseServer _server;
+        private readonly PluginHarness _plugin;
+
+        public FreeTrialTests()
+        {
+            Clean();
+            _server = new LicenseServer("1.0.0");
+            WantToggles("Aim Assist");
+            _plugin = new PluginHarness();
+        }
+
+        public void Dispose()
+        {
+            _plugin.Dispose();
+            _server.Dispose();
+        }
+
+        private bool AimAssistOn => _plugin.Toggle("Aim Assist").Enable;
+
+        /// <summary>Starts the macro and answers its licence prompt with Try Free.</summary>
+        private void TryFree(Action? beforeAnswer = null)
+        {
+            _plugin.Start();
+            var prompt = WaitForDialog(LicenseDialog);
+            beforeAnswer?.Invoke();
+            Click(prompt, "▶  Try Free");
+        }
+
+        [Fact]
+        public void TryFree_StartsOneHourSession_CountingDown_WithWantedTogglesOn()
+        {
+            TryFree();
+            Assert.True(_plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
+            Assert.True(_plugin.HasStatus(s => s.StartsWith("⏱ FREE SESSION  ·  59m 5")));
+            Assert.True(AimAssistOn);
+            Assert.False(_plugin.Toggle("Rapid Fire").Enable);
+            Assert.InRange(LoadTrial().SessionStarted, Now - 10, Now);
+        }
+
+        [Fact]
+        public void SessionPastOneHour_BlocksWithCooldown()
+        {
+            SaveTrial(Now - 3700, 0);
+            TryFree();
+            Assert.True(_plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
+            Assert.False(AimAssistOn);
+            var (started, cooldownUntil) = LoadTrial();
+            Assert.Equal(0, started);
+            Assert.InRange(cooldownUntil, Now + 885, Now + 900);
+        }
+
+        [Fact]
+        public void SavedCooldown_Blocks()
+        {
+            SaveTrial(0, Now + 600);
+            TryFree();
+            Assert.True(_plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  9m 5") || s.StartsWith("⏳ COOLDOWN  ·  10m 00s")));
+            Assert.False(AimAssistOn);
+        }
+
+        [Fact]
+        public void MarketingDialog_OpensAtFortyFiveMinutes()
+        {
+            TryFree(() => SaveTrial(Now - 2699, 0));
+            var dialog = WaitForDialog("Loving EasyAim?");
+            Assert.Contains("You've been playing for 45 minutes", TextOf(dialog));
+            Assert.True(AimAssistOn);
+        }
+
+        [Fact]
+        public void AtSixtyMinutes_ExpiryDialogAndCooldown()
+        {
+            TryFree(() => SaveTrial(Now - 3598, 0));
+            Assert.True(_plugin.WaitFor(() => AimAssistOn));
+            WaitForDialog("Free Session Ended");
+            Assert.True(_plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
+            Assert.False(AimAssistOn);
+            Assert.InRange(LoadTrial().CooldownUntil, Now + 885, Now + 900);
+        }
+
+        [Fact]
+        public void NextSession_OpensWhenCooldownEnds()
+        {
+            TryFree(() => SaveTrial(0, Now + 2));
+            Assert.True(_plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  0m 0")));
+            Assert.False(AimAssistOn);
+            Assert.True(_plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
+            Assert.True(_plugin.WaitFor(() => AimAssistOn));
+        }
+    }
+}
