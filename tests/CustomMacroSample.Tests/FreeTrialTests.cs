@@ -4,31 +4,14 @@ using static CustomMacroSample.Tests.PluginHarness;
 
 namespace CustomMacroSample.Tests
 {
-    public class FreeTrialTests : IDisposable
+    public class FreeTrialTests : PluginTest
     {
-        private readonly LicenseServer _server;
-        private readonly PluginHarness _plugin;
-
-        public FreeTrialTests()
-        {
-            Clean();
-            _server = new LicenseServer("1.0.0");
-            WantToggles("Aim Assist");
-            _plugin = new PluginHarness();
-        }
-
-        public void Dispose()
-        {
-            _plugin.Dispose();
-            _server.Dispose();
-        }
-
-        private bool AimAssistOn => _plugin.Toggle("Aim Assist").Enable;
+        private bool AimAssistOn => Plugin.Toggle("Aim Assist").Enable;
 
         /// <summary>Starts the macro and answers its licence prompt with Try Free.</summary>
         private void TryFree(Action? beforeAnswer = null)
         {
-            _plugin.Start();
+            Plugin.Start();
             var prompt = WaitForDialog(LicenseDialog);
             beforeAnswer?.Invoke();
             Click(prompt, "▶  Try Free");
@@ -38,10 +21,10 @@ namespace CustomMacroSample.Tests
         public void TryFree_StartsOneHourSession_CountingDown_WithWantedTogglesOn()
         {
             TryFree();
-            Assert.True(_plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
-            Assert.True(_plugin.HasStatus(s => s.StartsWith("⏱ FREE SESSION  ·  59m 5")));
+            Assert.True(Plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
+            Assert.True(Plugin.HasStatus(s => s.StartsWith("⏱ FREE SESSION  ·  59m 5")));
             Assert.True(AimAssistOn);
-            Assert.False(_plugin.Toggle("Rapid Fire").Enable);
+            Assert.False(Plugin.Toggle("Rapid Fire").Enable);
             Assert.InRange(LoadTrial().SessionStarted, Now - 10, Now);
         }
 
@@ -50,7 +33,7 @@ namespace CustomMacroSample.Tests
         {
             SaveTrial(Now - 3700, 0);
             TryFree();
-            Assert.True(_plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
+            Assert.True(Plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
             Assert.False(AimAssistOn);
             var (started, cooldownUntil) = LoadTrial();
             Assert.Equal(0, started);
@@ -62,7 +45,7 @@ namespace CustomMacroSample.Tests
         {
             SaveTrial(0, Now + 600);
             TryFree();
-            Assert.True(_plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  9m 5") || s.StartsWith("⏳ COOLDOWN  ·  10m 00s")));
+            Assert.True(Plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  9m 5") || s.StartsWith("⏳ COOLDOWN  ·  10m 00s")));
             Assert.False(AimAssistOn);
         }
 
@@ -79,9 +62,9 @@ namespace CustomMacroSample.Tests
         public void AtSixtyMinutes_ExpiryDialogAndCooldown()
         {
             TryFree(() => SaveTrial(Now - 3598, 0));
-            Assert.True(_plugin.WaitFor(() => AimAssistOn));
+            Assert.True(Plugin.WaitFor(() => AimAssistOn));
             WaitForDialog("Free Session Ended");
-            Assert.True(_plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
+            Assert.True(Plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
             Assert.False(AimAssistOn);
             Assert.InRange(LoadTrial().CooldownUntil, Now + 885, Now + 900);
         }
@@ -90,10 +73,10 @@ namespace CustomMacroSample.Tests
         public void NextSession_OpensWhenCooldownEnds()
         {
             TryFree(() => SaveTrial(0, Now + 2));
-            Assert.True(_plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  0m 0")));
+            Assert.True(Plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  0m 0")));
             Assert.False(AimAssistOn);
-            Assert.True(_plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
-            Assert.True(_plugin.WaitFor(() => AimAssistOn));
+            Assert.True(Plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
+            Assert.True(Plugin.WaitFor(() => AimAssistOn));
         }
     }
 }

@@ -5,41 +5,25 @@ using static CustomMacroSample.Tests.PluginHarness;
 
 namespace CustomMacroSample.Tests
 {
-    public class LicenseTests : IDisposable
+    public class LicenseTests : PluginTest
     {
-        private readonly LicenseServer _server;
-        private readonly PluginHarness _plugin;
-
-        public LicenseTests()
-        {
-            Clean();
-            _server = new LicenseServer("1.0.0");
-            _plugin = new PluginHarness();
-        }
-
-        public void Dispose()
-        {
-            _plugin.Dispose();
-            _server.Dispose();
-        }
-
         [Fact]
         public void EnteredKey_RefusedByServer_BlocksAndPromptsAgain_CancelStaysBlocked()
         {
-            _plugin.Start();
+            Plugin.Start();
             var first = WaitForDialog(LicenseDialog);
             Click(first, "Activate", typed: "EA-TEST-0001");
 
             var again = WaitForDialog(LicenseDialog, first);
-            Assert.True(_plugin.HasPrinted("Device not enrolled. Attempting activation..."));
-            Assert.True(_plugin.HasPrinted("Activation failed: license_not_found - License key not found."));
+            Assert.True(Plugin.HasPrinted("Device not enrolled. Attempting activation..."));
+            Assert.True(Plugin.HasPrinted("Activation failed: license_not_found - License key not found."));
             Assert.Contains("License key not found.\n\nEnter valid key.", TextOf(again));
             Assert.False(File.Exists(CredsPath));
             Click(again, "Cancel");
-            Assert.True(_plugin.HasPrinted("No license key entered. EasyAim stays disabled."));
+            Assert.True(Plugin.HasPrinted("No license key entered. EasyAim stays disabled."));
 
             // Switching a toggle on now switches it straight back off and shows why.
-            var aim = _plugin.Toggle("Aim Assist");
+            var aim = Plugin.Toggle("Aim Assist");
             RunSta(() => aim.Enable = true);
             var message = WaitForDialog("EasyAim");
             Assert.Contains("No license key entered. EasyAim stays disabled.", TextOf(message));
@@ -52,7 +36,7 @@ namespace CustomMacroSample.Tests
         {
             WriteShared(CredsPath, "EA-STORED-0001");
             Environment.SetEnvironmentVariable("EASYAIM_LICENSE_SERVER", "http://127.0.0.1:9");
-            _plugin.Start();
+            Plugin.Start();
 
             var prompt = WaitForDialog(LicenseDialog);
             Assert.StartsWith("Cannot reach the license server", TextOf(prompt).Split('\n')[1]);
@@ -64,13 +48,13 @@ namespace CustomMacroSample.Tests
         [Fact]
         public void RefusalReasons_ChooseThePromptAndWhatHappensNext()
         {
-            string Prompt(string reason) => (string)_plugin.Call("BuildPrompt", reason, "Refused.")!;
+            string Prompt(string reason) => (string)Plugin.Call("BuildPrompt", reason, "Refused.")!;
             Assert.Equal("Refused.\n\nThis device must be reset or revoked on the server before reactivation.", Prompt("HWID_MISMATCH"));
             Assert.Equal("License expired.\n\nEnter new key.", Prompt("license_expired"));
             Assert.Equal("Refused.\n\nThis license has no free activation slots.", Prompt("activation_limit_reached"));
             Assert.Equal("Refused.\n\nUpdate EasyAim, then try again.", Prompt("version_blocked"));
 
-            bool Rule(string rule, string reason) => (bool)_plugin.Call(rule, reason)!;
+            bool Rule(string rule, string reason) => (bool)Plugin.Call(rule, reason)!;
             Assert.True(Rule("ShouldClearStoredKey", "License_Not_Found"));
             Assert.False(Rule("ShouldClearStoredKey", " "));
             Assert.False(Rule("ShouldClearStoredKey", "network_error"));

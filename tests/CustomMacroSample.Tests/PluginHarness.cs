@@ -21,7 +21,7 @@ using Xunit;
 namespace CustomMacroSample.Tests
 {
     /// <summary>The stand-in licence server, started on a free loopback port, with the settings pointed at it.</summary>
-    internal sealed class LicenseServer : IDisposable
+    public sealed class LicenseServer : IDisposable
     {
         private readonly Process _process;
 
@@ -54,8 +54,32 @@ namespace CustomMacroSample.Tests
         }
     }
 
+    /// <summary>
+    /// A test of the running plug-in: clean state, a stand-in server serving this manifest version,
+    /// and the settings snapshot wanting "Aim Assist" on.
+    /// </summary>
+    public abstract class PluginTest : IDisposable
+    {
+        protected readonly LicenseServer Server;
+        protected readonly PluginHarness Plugin;
+
+        protected PluginTest(string manifestVersion = "1.0.0")
+        {
+            PluginHarness.Clean();
+            Server = new LicenseServer(manifestVersion);
+            PluginHarness.WantToggles("Aim Assist");
+            Plugin = new PluginHarness();
+        }
+
+        public void Dispose()
+        {
+            Plugin.Dispose();
+            Server.Dispose();
+        }
+    }
+
     /// <summary>Starts the macro as the host does and drives its dialogs the way a user would.</summary>
-    internal sealed class PluginHarness : IDisposable
+    public sealed class PluginHarness : IDisposable
     {
         public const string LicenseDialog = "Experimental — License";
         private static readonly string SharedDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EasyAim");
