@@ -53,13 +53,16 @@ internal static class StickMath
 
     public static short FromUnit(double value) => (short)Math.Round(Math.Clamp(value, -1.0, 1.0) * 32767);
 
-    /// <summary>Reshape a stick's magnitude, keeping its direction.</summary>
+    /// <summary>
+    /// Reshape a stick's magnitude, keeping its direction. Past the unit circle (the corners) each
+    /// axis is clamped to its range.
+    /// </summary>
     public static void Reshape(ref short x, ref short y, Func<double, double> magnitude)
     {
         double ux = ToUnit(x), uy = ToUnit(y);
         double mag = Math.Sqrt(ux * ux + uy * uy);
         if (mag == 0) return;
-        double scale = magnitude(Math.Min(mag, 1.0)) / mag;
+        double scale = magnitude(mag) / mag;
         x = FromUnit(ux * scale);
         y = FromUnit(uy * scale);
     }
