@@ -61,7 +61,7 @@ namespace CustomMacroSample.Tests
         [Fact]
         public void AtSixtyMinutes_ExpiryDialogAndCooldown()
         {
-            TryFree(() => SaveTrial(Now - 3598, 0));
+            TryFree(() => SaveTrial(Now - 3596, 0));
             Assert.True(Plugin.WaitFor(() => AimAssistOn));
             WaitForDialog("Free Session Ended");
             Assert.True(Plugin.HasStatus(s => s == "⏳ COOLDOWN  ·  15m 00s until next free session"));
@@ -72,7 +72,7 @@ namespace CustomMacroSample.Tests
         [Fact]
         public void NextSession_OpensWhenCooldownEnds()
         {
-            TryFree(() => SaveTrial(0, Now + 2));
+            TryFree(() => SaveTrial(0, Now + 3));
             Assert.True(Plugin.HasStatus(s => s.StartsWith("⏳ COOLDOWN  ·  0m 0")));
             Assert.False(AimAssistOn);
             Assert.True(Plugin.HasStatus(s => s == "⏱ FREE SESSION  ·  60m 00s remaining"));
