@@ -90,23 +90,31 @@ namespace CustomMacroSample.EasyAim
         [DllImport("advapi32.dll")]
         private static extern void CredFree(IntPtr buffer);
 
+        /// <summary>Reads a secret written by WriteProtected: DPAPI-protected, or plain where DPAPI failed.</summary>
+        private static string ReadProtected(string path)
+        {
+            var stored = File.ReadAllText(path).Trim();
+            return DpApiDecrypt(stored) ?? stored;
+        }
+
+        private static void WriteProtected(string path, string secret)
+        {
+            Directory.CreateDirectory(_sharedDataDir);
+            File.WriteAllText(path, DpApiEncrypt(secret) ?? secret);
+        }
+
         protected static string? ReadStoredLicenseKey()
         {
             try
             {
                 if (!File.Exists(CredsPath)) return null;
-                var stored = File.ReadAllText(CredsPath).Trim();
-                var key = DpApiDecrypt(stored) ?? stored;
+                var key = ReadProtected(CredsPath);
                 return string.IsNullOrWhiteSpace(key) ? null : key;
             }
             catch { return null; }
         }
 
-        protected static void StoreLicenseKey(string key)
-        {
-            Directory.CreateDirectory(_sharedDataDir);
-            File.WriteAllText(CredsPath, DpApiEncrypt(key) ?? key);
-        }
+        protected static void StoreLicenseKey(string key) => WriteProtected(CredsPath, key);
 
         /// <summary>The device's Ed25519 key: created on first use, then kept in the shared data folder.</summary>
         protected static Key LoadOrCreateDeviceKey()
@@ -114,14 +122,11 @@ namespace CustomMacroSample.EasyAim
             var exportable = new KeyCreationParameters { ExportPolicy = KeyExportPolicies.AllowPlaintextArchiving };
             if (File.Exists(DeviceKeyPath))
             {
-                var stored = File.ReadAllText(DeviceKeyPath).Trim();
-                var raw = Convert.FromBase64String(DpApiDecrypt(stored) ?? stored);
+                var raw = Convert.FromBase64String(ReadProtected(DeviceKeyPath));
                 return Key.Import(SignatureAlgorithm.Ed25519, raw, KeyBlobFormat.RawPrivateKey, exportable);
             }
             var key = Key.Create(SignatureAlgorithm.Ed25519, exportable);
-            var b64 = Convert.ToBase64String(key.Export(KeyBlobFormat.RawPrivateKey));
-            Directory.CreateDirectory(_sharedDataDir);
-            File.WriteAllText(DeviceKeyPath, DpApiEncrypt(b64) ?? b64);
+            WriteProtected(DeviceKeyPath, Convert.ToBase64String(key.Export(KeyBlobFormat.RawPrivateKey)));
             return key;
         }
 

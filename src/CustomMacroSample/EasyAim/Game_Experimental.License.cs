@@ -1,6 +1,5 @@
 using NSec.Cryptography;
 using System;
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using TrarsUI.Shared.DTOs;
