@@ -46,7 +46,7 @@ public class EmulationTests
             engine.Start();
             Assert.True(WaitFor(() => engine.TotalFrames > 10));
             Assert.True(engine.IsRunning);
-            Assert.Contains("DS4 buttons=[Cross,Ps,Share,Triangle] dpad=None LeftThumbX=0 LeftThumbY=255 LeftTrigger=7 RightThumbX=128 RightThumbY=129 RightTrigger=255",
+            Assert.Contains("DS4 buttons=[Cross,Ps,Share,Triangle] dpad=None LeftThumbX=0 LeftThumbY=0 LeftTrigger=7 RightThumbX=128 RightThumbY=127 RightTrigger=255",
                 output.ToString());
 
             Environment.SetEnvironmentVariable("XINPUT_STUB_PAD", "buttons=DPadUp,DPadRight,LeftShoulder");

@@ -168,7 +168,7 @@ public class ProfileManager
             NativeMethods.GetWindowThreadProcessId(hwnd, out var pid);
             // Throws if the process has exited since the window lookup; the catch turns that into
             // null.
-            var proc = System.Diagnostics.Process.GetProcessById((int)pid);
+            using var proc = System.Diagnostics.Process.GetProcessById((int)pid);
             return proc.ProcessName.ToLowerInvariant();
         }
         catch

@@ -139,6 +139,8 @@ public class VirtualControllerEngine : IDisposable
         }
         catch (Exception ex)
         {
+            // Gives the pad back if it was hidden before the virtual controller failed.
+            if (hidePhysical) HidHideManager.UnhideAll();
             Log($"Initialization failed: {ex.Message}");
             OnError?.Invoke(ex);
             return false;
@@ -302,11 +304,12 @@ public class VirtualControllerEngine : IDisposable
         _virtualController.SetSliderValue(DualShock4Slider.LeftTrigger, snap.LT);
         _virtualController.SetSliderValue(DualShock4Slider.RightTrigger, snap.RT);
 
-        // Axes: short (-32768 to 32767) → DS4 byte (0-255, 128=center)
+        // Axes: short (-32768 to 32767) → DS4 byte (0-255, 128=center). XInput Y is positive up
+        // and DS4 Y is 0 at the top, so Y is flipped (~y keeps the full range and the center).
         _virtualController.SetAxisValue(DualShock4Axis.LeftThumbX, ShortToByte(snap.LeftStickX));
-        _virtualController.SetAxisValue(DualShock4Axis.LeftThumbY, ShortToByte(snap.LeftStickY));
+        _virtualController.SetAxisValue(DualShock4Axis.LeftThumbY, ShortToByte((short)~snap.LeftStickY));
         _virtualController.SetAxisValue(DualShock4Axis.RightThumbX, ShortToByte(snap.RightStickX));
-        _virtualController.SetAxisValue(DualShock4Axis.RightThumbY, ShortToByte(snap.RightStickY));
+        _virtualController.SetAxisValue(DualShock4Axis.RightThumbY, ShortToByte((short)~snap.RightStickY));
 
         _virtualController.SubmitReport();
     }
